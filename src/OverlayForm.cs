@@ -428,13 +428,19 @@ namespace Shot
                     if (pts.Length == 1) { path.AddEllipse(pts[0].X - rr, pts[0].Y - rr, rr * 2, rr * 2); }
                     else
                     {
-                        path.AddLines(pts);
-                        using (Pen wide = new Pen(Color.Black, rr * 2))
+                        // The stroke outline is a disc at each point and a band along each
+                        // segment, all wound clockwise so that Winding joins them (libgdiplus,
+                        // which Mono draws with, has no GraphicsPath.Widen).
+                        path.FillMode = FillMode.Winding;
+                        foreach (Point p in pts) path.AddEllipse(p.X - rr, p.Y - rr, rr * 2, rr * 2);
+                        for (int i = 1; i < pts.Length; i++)
                         {
-                            wide.LineJoin = LineJoin.Round;
-                            wide.StartCap = LineCap.Round;
-                            wide.EndCap = LineCap.Round;
-                            path.Widen(wide);
+                            Point a = pts[i - 1], c = pts[i];
+                            double len = Math.Sqrt((c.X - a.X) * (c.X - a.X) + (c.Y - a.Y) * (c.Y - a.Y));
+                            if (len == 0) continue;
+                            float nx = (float)((c.Y - a.Y) * rr / len), ny = (float)((a.X - c.X) * rr / len);
+                            path.AddPolygon(new[] { new PointF(a.X + nx, a.Y + ny), new PointF(c.X + nx, c.Y + ny),
+                                new PointF(c.X - nx, c.Y - ny), new PointF(a.X - nx, a.Y - ny) });
                         }
                     }
                     // The block image shows only inside the widened stroke outline, intersected

@@ -40,8 +40,8 @@ namespace Shot.Tests
         [Fact]
         public void DemoDrawsTheShapes()
         {
-            string png = Path.Combine(Run.NewHome(), "demo.png"), output;
-            Assert.Equal(0, Run.Check(Run.NewHome(), "--demo \"" + png + "\"", out output));
+            string home = Run.NewHome(), png = Path.Combine(home, "demo.png"), output;
+            Assert.Equal(0, Run.Check(home, "--demo \"" + png + "\"", out output));
             using (var b = new Bitmap(png))
             {
                 Assert.Equal(new Size(900, 520), b.Size);
@@ -54,8 +54,8 @@ namespace Shot.Tests
         [Fact]
         public void RenderDemoMosaicHidesTheTextUnderIt()
         {
-            string png = Path.Combine(Run.NewHome(), "render.png"), output;
-            Assert.Equal(0, Run.Check(Run.NewHome(), "--render-demo \"" + png + "\"", out output));
+            string home = Run.NewHome(), png = Path.Combine(home, "render.png"), output;
+            Assert.Equal(0, Run.Check(home, "--render-demo \"" + png + "\"", out output));
             using (var b = new Bitmap(png))
             {
                 Assert.True(Run.IsRed(b.GetPixel(330, 250)), "rectangle drawn in the selection");
@@ -89,13 +89,13 @@ namespace Shot.Tests
             Process logo = Run.Start(Path.GetTempPath(), "xlogo", "-geometry 400x300+440+210 -bw 0 -bg orange");
             try
             {
-                string output = "";
-                Assert.True(Run.WaitFor(() => Run.Check(Run.NewHome(), "--wintest", out output) == 0
+                string home = Run.NewHome(), output = "";
+                Assert.True(Run.WaitFor(() => Run.Check(home, "--wintest", out output) == 0
                                                && output.Contains("(640,360)  {X=440,Y=210,Width=400,Height=300}  标题「xlogo」")), output);
                 Assert.Contains("(5,5)  没找到窗口", output);
 
-                string png = Path.Combine(Run.NewHome(), "window.png");
-                Assert.Equal(0, Run.Check(Run.NewHome(), "--printwintest \"" + png + "\"", out output));
+                string png = Path.Combine(home, "window.png");
+                Assert.Equal(0, Run.Check(home, "--printwintest \"" + png + "\"", out output));
                 using (var b = new Bitmap(png))
                 {
                     Assert.Equal(new Size(400, 300), b.Size);

@@ -12,7 +12,7 @@ namespace Shot
         /// </summary>
         public static Rectangle VirtualScreen
         {
-            get { return new Rectangle(Win.GetSystemMetrics(76), Win.GetSystemMetrics(77), Win.GetSystemMetrics(78), Win.GetSystemMetrics(79)); }
+            get { return new Rectangle(Win.GetSystemMetrics(Win.SM_XVIRTUALSCREEN), Win.GetSystemMetrics(Win.SM_YVIRTUALSCREEN), Win.GetSystemMetrics(Win.SM_CXVIRTUALSCREEN), Win.GetSystemMetrics(Win.SM_CYVIRTUALSCREEN)); }
         }
 
         /// <summary>

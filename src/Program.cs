@@ -183,8 +183,7 @@ namespace Shot {
 
             string probe = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ShotCfgProbe");
             Cfg.SaveDir = probe;
-            // Mods 6 is MOD_CONTROL|MOD_SHIFT (0x2|0x4), and 0x78 is the F9 key code.
-            Cfg.Mods = 6u; Cfg.Vk = 0x78;   // Ctrl+Shift+F9，换一个验证用的
+            Cfg.Mods = Win.MOD_CONTROL | Win.MOD_SHIFT; Cfg.Vk = (uint)Keys.F9;   // Ctrl+Shift+F9，换一个验证用的
             Cfg.Save();
             Console.WriteLine("写入探针： " + probe + "  ·  " + Cfg.FormatHotkey(Cfg.Mods, Cfg.Vk));
             Console.WriteLine("文件内容： " + (System.IO.File.Exists(file) ? string.Join(" | ", System.IO.File.ReadAllLines(file)) : "（没有文件）"));
@@ -193,7 +192,7 @@ namespace Shot {
             Cfg.SaveDir = "x"; Cfg.Mods = 1; Cfg.Vk = 1;
             Cfg.Load();
             bool dirOk = Cfg.SaveDir == probe;
-            bool hotOk = Cfg.Mods == 6u && Cfg.Vk == 0x78;
+            bool hotOk = Cfg.Mods == (Win.MOD_CONTROL | Win.MOD_SHIFT) && Cfg.Vk == (uint)Keys.F9;
             Console.WriteLine("读回验证： saveDir=" + (dirOk ? "✓" : "✗ 得 " + Cfg.SaveDir)
                               + "  hotkey=" + (hotOk ? "✓ " + Cfg.HotkeyText : "✗ 得 " + Cfg.HotkeyText));
             if (!dirOk) bad++;

@@ -257,9 +257,8 @@ namespace Shot
                     Color d = _full.GetPixel(fx, fy);
                     total++;
                     // A sample agrees when each channel differs by less than 40. For example, shot
-                    // (200,10,10) against screen (230,40,45) fails on B, since 35 < 40 holds for R
-                    // and G but 35 is not < 40... here B differs by 35, so it agrees; (200,10,10)
-                    // against (245,10,10) fails on R.
+                    // (200,10,10) agrees with screen (230,40,45), whose channels differ by 30, 30
+                    // and 35, but not with (245,10,10), whose R differs by 45.
                     if (Math.Abs(c.R - d.R) < 40 && Math.Abs(c.G - d.G) < 40 && Math.Abs(c.B - d.B) < 40) agree++;
                 }
             // At least 60% of the counted samples must agree. For example, 300 of 576 gives 52%,

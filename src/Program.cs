@@ -393,7 +393,7 @@ namespace Shot {
             text.Pts.Add(new Point(380, 400));
             shapes.Add(text);
 
-            // 模拟 OverlayForm.RenderFinal 的逐形状路径
+            // 模拟 OverlayForm.Flatten 的逐形状路径
             using (Graphics g = Graphics.FromImage(frozen))
                 foreach (Shape s in shapes) {
                     // Mosaic reads pixels from the frozen bitmap, so it goes through DrawMosaic

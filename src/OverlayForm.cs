@@ -310,8 +310,7 @@ namespace Shot
             foreach (Color c in cols)
             {
                 Button b = new Button { Width = 18, Height = 18, Margin = new Padding(2, 9, 2, 0), BackColor = c, FlatStyle = FlatStyle.Flat, TabStop = false };
-                Color cc = c;
-                b.Click += (s, e) => _color = cc;
+                b.Click += (s, e) => _color = c;
                 _bar.Controls.Add(b);
             }
             AddBtn("细", (s, e) => _width = 2);
@@ -422,8 +421,7 @@ namespace Shot
             {
                 using (GraphicsPath path = new GraphicsPath())
                 {
-                    Point[] pts = new Point[sh.Pts.Count];
-                    for (int i = 0; i < pts.Length; i++) pts[i] = sh.Pts[i];
+                    Point[] pts = sh.Pts.ToArray();
                     if (pts.Length == 1) { path.AddEllipse(pts[0].X - rr, pts[0].Y - rr, rr * 2, rr * 2); }
                     else
                     {

@@ -194,8 +194,8 @@ namespace Shot
             // The point goes from client to screen coordinates: the client origin is at _src
             // inside the virtual-screen bitmap, and the bitmap origin is at _vs on the desktop.
             Point screenPt = new Point(local.X + _src.X + _vs.X, local.Y + _src.Y + _vs.Y);
-            Rectangle r; Rectangle z; string t;
-            IntPtr hwnd = WinEnum.WindowAt(screenPt, out r, out z, out t);
+            Rectangle r; Rectangle fullRect; string t;
+            IntPtr hwnd = WinEnum.WindowAt(screenPt, out r, out fullRect, out t);
             // This returns early while the cursor stays over the same window, so PrintWindow runs
             // only when the hovered window changes, not on every mouse move.
             if (hwnd == _hoverHwnd) return;
@@ -209,10 +209,10 @@ namespace Shot
             // which undoes the shift made for screenPt.
             _hover = new Rectangle(r.X - _vs.X - _src.X, r.Y - _vs.Y - _src.Y, r.Width, r.Height);
             _hoverTitle = t;
-            Bitmap shot = WinEnum.PrintWindowCapture(hwnd, z);
+            Bitmap shot = WinEnum.PrintWindowCapture(hwnd, fullRect);
             if (shot != null)
             {
-                Rectangle inShot = new Rectangle(r.X - z.X, r.Y - z.Y, r.Width, r.Height);
+                Rectangle inShot = new Rectangle(r.X - fullRect.X, r.Y - fullRect.Y, r.Width, r.Height);
                 inShot.Intersect(new Rectangle(0, 0, shot.Width, shot.Height));
                 // Only paste the window's own image when the whole window rect lies inside the
                 // capture; a clipped capture would be pasted at the wrong size over the frozen
